@@ -130,8 +130,9 @@ internal static class SlotSpawner
         // with it so the box centre lands on desired.
         Vector3 pivotOffset = go.transform.position - f.center;
         go.transform.rotation = rot * go.transform.rotation;
-        // Half the depth further on pushes the back towards the wall that was hit.
-        Vector3 desired = new Vector3(spot.x, ground + f.height * 0.5f, spot.z) + flatFwd * (f.depth * 0.5f);
+        // Half the depth back towards the camera puts the back at the spot, just short of the
+        // wall that was hit.
+        Vector3 desired = new Vector3(spot.x, ground + f.height * 0.5f, spot.z) - flatFwd * (f.depth * 0.5f);
         go.transform.position = desired + rot * pivotOffset;
 
         // Measured again after the move, so the box's bottom is set exactly on the ground.
