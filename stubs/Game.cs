@@ -136,9 +136,7 @@ public class CL_GameManager : MonoBehaviour
     public static void AddRoaches(int amount, bool silent) => roaches += amount;
     public static GameMode GetCurrentGamemode() => currentGamemode;
 
-    // The game registers its console commands when it starts; the plug-in adds its own after.
-    void Start() => InitializeCommands();
-
+    // The game calls this at start (here the host does); the plug-in adds its commands after.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void InitializeCommands()
     {
