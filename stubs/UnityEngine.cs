@@ -177,8 +177,6 @@ namespace UnityEngine
             Engine.Advance(c);
             return c;
         }
-
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -204,7 +202,7 @@ namespace UnityEngine
         public WaitForSecondsRealtime(float time) { seconds = time; }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform parentTransform;
         internal readonly List<Transform> children = new List<Transform>();
@@ -214,10 +212,7 @@ namespace UnityEngine
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public Transform root => parentTransform is null ? this : parentTransform.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -249,7 +244,6 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
         public bool IsChildOf(Transform other)
         {
@@ -567,16 +561,6 @@ namespace UnityEngine
         public static float value => (float)rng.NextDouble();
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : rng.Next(minInclusive, maxExclusive);
         public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
-        public static Vector3 insideUnitSphere
-        {
-            get
-            {
-                Vector3 p;
-                do p = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
-                while (p.sqrMagnitude > 1f);
-                return p;
-            }
-        }
     }
 
     public static class Debug
@@ -675,7 +659,6 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public bool isKinematic;
-        public bool useGravity = true;
         public Vector3 linearVelocity;
     }
 
@@ -820,10 +803,7 @@ namespace UnityEngine
             pixels = new Color32[width * height];
         }
 
-        public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void Apply() { }
 
         // Reads the PNG's size from its header; the pixels themselves are not decoded here.
@@ -839,16 +819,13 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public float pixelsPerUnit { get; private set; }
         public Bounds bounds { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
         {
             var size = new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0.2f);
             var center = new Vector3((0.5f - pivot.x) * size.x, (0.5f - pivot.y) * size.y, 0);
-            return new Sprite { texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit, bounds = new Bounds(center, size) };
+            return new Sprite { bounds = new Bounds(center, size) };
         }
     }
 
@@ -901,7 +878,6 @@ namespace UnityEngine
 
         public Material[] sharedMaterials { get => (Material[])mats.Clone(); set { mats = (Material[])value.Clone(); instanced = false; } }
         public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set => sharedMaterials = new[] { value }; }
-        public Material material { get => materials.FirstOrDefault(); set => sharedMaterial = value; }
 
         // Hands out this renderer's own copies, made once, as Unity does.
         public Material[] materials
@@ -1010,8 +986,6 @@ namespace UnityEngine.SceneManagement
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-
     [Serializable]
     public class PersistentCall
     {
@@ -1023,9 +997,6 @@ namespace UnityEngine.Events
     public class UnityEvent
     {
         public List<PersistentCall> persistentCalls = new List<PersistentCall>();
-        [NonSerialized] List<UnityAction> runtime;
-
-        public void AddListener(UnityAction call) => (runtime ??= new List<UnityAction>()).Add(call);
         public int GetPersistentEventCount() => persistentCalls.Count;
         public Object GetPersistentTarget(int index) => persistentCalls[index].target;
         public string GetPersistentMethodName(int index) => persistentCalls[index].methodName;
@@ -1033,16 +1004,6 @@ namespace UnityEngine.Events
         // The stand-in level's way to wire a listener, as the editor does in the game's scenes.
         public void AddPersistentListener(Object target, string methodName)
             => persistentCalls.Add(new PersistentCall { target = target, methodName = methodName });
-
-        // Persistent listeners are called when they take no arguments.
-        public void Invoke()
-        {
-            foreach (var call in persistentCalls)
-                if (call.target != null)
-                    call.target.GetType().GetMethod(call.methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)
-                        ?.Invoke(call.target, null);
-            if (runtime != null) foreach (var a in runtime.ToArray()) a();
-        }
     }
 }
 
