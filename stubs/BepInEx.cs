@@ -45,13 +45,11 @@ namespace BepInEx.Configuration
 {
     public class ConfigFile
     {
-        public string ConfigFilePath { get; }
         // Raw values from the user's file, keyed by "Section\nKey".
         readonly Dictionary<string, string> fileValues = new Dictionary<string, string>();
 
         public ConfigFile(string configPath)
         {
-            ConfigFilePath = configPath;
             if (!File.Exists(configPath)) return;
             string section = "";
             foreach (var raw in File.ReadAllLines(configPath))

@@ -1,5 +1,5 @@
 // Stand-in for a level of the game: a floor, a wall, one stock vending machine, the player with
-// the main camera, the inventory, the game manager, the roach wallet and the asset database.
+// the main camera, the inventory, the roach wallet and the asset database.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -10,17 +10,12 @@ public static class StandInLevel
     {
         public GameObject root;
         public ENV_VendingMachine machine;
-        public ENT_Player player;
         public Camera camera;
-        public Inventory inventory;
-        public CL_GameManager gameManager;
-        // Inactive holder of the item prefabs.
-        public GameObject assets;
     }
 
     // Names from the plug-in's default ExtraPrizes that this level's database knows; the rest
     // stay unknown.
-    public static readonly string[] ExtraItems =
+    static readonly string[] ExtraItems =
     {
         "Item_Trinket_Beta", "Item_Trinket_Chalk", "Item_Trinket_Headlamp", "Item_Artifact_Rapier", "Item_Artifact_Remote",
     };
@@ -41,20 +36,20 @@ public static class StandInLevel
         Block("Wall", refs.root.transform, new Vector3(0, 2, -0.6f), new Vector3(20, 4, 0.2f));
 
         // Prefabs live out of the scene in the game, so they are kept inactive here.
-        refs.assets = new GameObject("Assets");
-        refs.assets.SetActive(false);
+        var assets = new GameObject("Assets");
+        assets.SetActive(false);
         var stock = new[]
         {
-            Item("Item_Snack", refs.assets.transform, new Color32(220, 180, 60, 255)),
-            Item("Item_Battery", refs.assets.transform, new Color32(80, 200, 90, 255)),
-            Item("Item_Bandage", refs.assets.transform, new Color32(230, 230, 230, 255)),
-            Item("Item_Flare", refs.assets.transform, new Color32(230, 70, 50, 255)),
+            Item("Item_Snack", assets.transform, new Color32(220, 180, 60, 255)),
+            Item("Item_Battery", assets.transform, new Color32(80, 200, 90, 255)),
+            Item("Item_Bandage", assets.transform, new Color32(230, 230, 230, 255)),
+            Item("Item_Flare", assets.transform, new Color32(230, 70, 50, 255)),
         };
         int[] prices = { 2, 4, 6, 9 };
         var database = new CL_AssetManager.PrefabDatabase();
         foreach (var item in stock) database.prefabs.Add(item.gameObject);
         foreach (var name in ExtraItems)
-            database.prefabs.Add(Item(name, refs.assets.transform, new Color32(150, 120, 200, 255)).gameObject);
+            database.prefabs.Add(Item(name, assets.transform, new Color32(150, 120, 200, 255)).gameObject);
         CL_AssetManager.baseDatabase = database;
 
         refs.machine = Machine(refs.root.transform, stock, prices);
@@ -65,9 +60,8 @@ public static class StandInLevel
         var body = playerGo.AddComponent<BoxCollider>();
         body.center = new Vector3(0, 0.9f, 0);
         body.size = new Vector3(0.6f, 1.8f, 0.6f);
-        refs.player = playerGo.AddComponent<ENT_Player>();
-        refs.player.interactMask = LayerMask.GetMask("Default", "Interactable");
-        refs.inventory = playerGo.AddComponent<Inventory>();
+        playerGo.AddComponent<ENT_Player>().interactMask = LayerMask.GetMask("Default", "Interactable");
+        playerGo.AddComponent<Inventory>();
 
         var eye = new GameObject("Camera") { tag = "MainCamera" };
         eye.transform.SetParent(playerGo.transform, false);
@@ -75,8 +69,6 @@ public static class StandInLevel
         // Aimed at the middle of the displays.
         eye.transform.rotation = Quaternion.LookRotation(new Vector3(0, 1.28f, 0.41f) - eye.transform.position, Vector3.up);
         refs.camera = eye.AddComponent<Camera>();
-
-        refs.gameManager = new GameObject("GameManager").AddComponent<CL_GameManager>();
         return refs;
     }
 

@@ -49,8 +49,6 @@ namespace UnityEngine
             if (go != null) go.transform.root.gameObject.keepOnLoad = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-
         public static T Instantiate<T>(T original, Transform parent) where T : Object
             => (T)Engine.Clone(original, parent, false, Vector3.zero, Quaternion.identity);
 
@@ -131,7 +129,6 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public override string name { get => gameObject.name; set => gameObject.name = value; }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
@@ -184,7 +181,6 @@ namespace UnityEngine
         internal MonoBehaviour owner;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal float resumeAt, resumeAtRealtime;
-        internal Coroutine waitFor;
         internal bool done;
     }
 
@@ -252,8 +248,6 @@ namespace UnityEngine
             return false;
         }
 
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
-
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             Vector3 pos = position, scale = lossyScale;
@@ -299,7 +293,6 @@ namespace UnityEngine
             foreach (var c in coroutines.ToArray())
             {
                 if (c.done) continue;
-                if (c.waitFor != null && !c.waitFor.done) continue;
                 if (Time.time < c.resumeAt || Time.realtimeSinceStartup < c.resumeAtRealtime) continue;
                 Advance(c);
             }
@@ -399,7 +392,6 @@ namespace UnityEngine
         internal static void Advance(Coroutine c)
         {
             c.resumeAt = c.resumeAtRealtime = 0;
-            c.waitFor = null;
             while (!c.done && c.stack.Count > 0)
             {
                 var top = c.stack.Peek();
@@ -421,7 +413,6 @@ namespace UnityEngine
                     case IEnumerator nested: c.stack.Push(nested); continue;
                     case WaitForSeconds w: c.resumeAt = Time.time + w.seconds; return;
                     case WaitForSecondsRealtime w: c.resumeAtRealtime = Time.realtimeSinceStartup + w.seconds; return;
-                    case Coroutine other: c.waitFor = other; return;
                     default: return;
                 }
             }
@@ -565,8 +556,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine("[Info   :   Unity] " + message);
-        public static void LogWarning(object message) => Console.WriteLine("[Warning:   Unity] " + message);
         public static void LogError(object message) => Console.WriteLine("[Error  :   Unity] " + message);
     }
 
@@ -574,7 +563,7 @@ namespace UnityEngine
     {
         // Inactive objects are found too.
         public static T[] FindObjectsOfTypeAll<T>() where T : Object
-            => Engine.objects.SelectMany(o => o.components.OfType<T>().Concat(o is T self ? new[] { self } : new T[0])).ToArray();
+            => Engine.objects.SelectMany(o => o.components.OfType<T>()).ToArray();
     }
 
     public struct LayerMask
@@ -605,16 +594,12 @@ namespace UnityEngine
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
-    public class Collider : Component
+    public abstract class Collider : Component
     {
         public bool enabled = true;
         public bool isTrigger;
 
-        internal virtual void Box(out Vector3 center, out Vector3[] halfAxes)
-        {
-            center = transform.position;
-            halfAxes = new[] { Vector3.zero, Vector3.zero, Vector3.zero };
-        }
+        internal abstract void Box(out Vector3 center, out Vector3[] halfAxes);
 
         public Bounds bounds
         {
@@ -653,7 +638,6 @@ namespace UnityEngine
         public Collider collider { get; internal set; }
         public Vector3 point { get; internal set; }
         public float distance { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public class Rigidbody : Component
@@ -775,7 +759,6 @@ namespace UnityEngine
             offsets = new Dictionary<string, Vector2>(source.offsets);
         }
 
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public bool HasProperty(string property) => colors.ContainsKey(property) || textures.ContainsKey(property);
         public Color GetColor(string property) => colors.TryGetValue(property, out var c) ? c : Color.white;
         public void SetColor(string property, Color value) => colors[property] = value;
@@ -859,7 +842,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component

@@ -1,5 +1,5 @@
 // Does the host's part for the tests: loads the plug-in once, as BepInEx does, builds a fresh
-// stand-in level for each test and pulls levers as a player would.
+// stand-in level for each test and pulls levers through the example's player.
 using System;
 using System.IO;
 using System.Linq;
@@ -65,29 +65,9 @@ static class Host
         for (int i = 0; i < frames; i++) Engine.Step();
     }
 
-    // Takes hold of the lever near its knob with the camera aimed where that point is when the
-    // lever is fully down.
-    public static Clickable Grab(SlotMachine sm)
-    {
-        var handle = sm.GetComponentInChildren<SlotHandle>();
-        var box = handle.GetComponent<BoxCollider>();
-        var grab = handle.transform.TransformPoint(box.center + Vector3.up * box.size.y * 0.35f);
-        var mount = handle.transform.parent.parent;
-        var down = mount.TransformPoint(Quaternion.Euler(80f, 0f, 0f) * mount.InverseTransformPoint(grab));
-        var cam = Camera.main.transform;
-        cam.rotation = Quaternion.LookRotation(down - cam.position);
-        handle.Interact(new Clickable.InteractionInfo { interactionPoint = grab });
-        return handle;
-    }
+    public static Clickable Grab(SlotMachine sm) => Player.Grab(sm.GetComponentInChildren<SlotHandle>());
 
-    public static void Pull(SlotMachine sm)
-    {
-        var lever = Grab(sm);
-        for (int f = 0; f < 60 && !sm.Spinning; f++) Engine.Step();
-        lever.StopInteract(ENT_Player.GetPlayer(), "");
-        for (int f = 0; f < 900 && sm.Spinning; f++) Engine.Step();
-        Steps(30);
-    }
+    public static void Pull(SlotMachine sm) => Player.Pull(sm.GetComponentInChildren<SlotHandle>());
 
     public static Sprite[] Reels(ENV_VendingMachine vm)
         => vm.GetComponentsInChildren<SpriteRenderer>(true).Where(r => r.name.StartsWith("Display") && r.enabled)
