@@ -201,11 +201,7 @@ internal static class SlotSpawner
     public static void Convert(ENV_VendingMachine vm)
     {
         if (!Plugin.Enabled.Value) return;
-        if (!IsEligible(vm))
-        {
-            Plugin.Log.LogInfo($"'{vm.name}' is not a level's random vending machine; it stays a vending machine.");
-            return;
-        }
+        if (!IsEligible(vm)) return;
 
         // a per-machine chance, decided by position so journeys back to a level decide alike
         Vector3 wp = vm.transform.position;

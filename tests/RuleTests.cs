@@ -54,7 +54,6 @@ public class RuleTests
         Assert.Contains("Could not measure vending machine 'Flat'; it stays a vending machine.", Host.Log);
         Assert.Contains("'Empty' has no winnable items; it stays a vending machine.", Host.Log);
         Assert.Contains("No room for a handle on either side of 'Boxed' at (16.00, 0.00, 0.00) (blocked by 'Crate'); it stays a vending machine.", Host.Log);
-        Assert.Contains("'InOrder' is not a level's random vending machine; it stays a vending machine.", Host.Log);
     }
 
     [Fact]
