@@ -263,8 +263,8 @@ namespace VelraRa
             // stand-in so vanilla's sprite and text writes still find a target.
             var standIn = new GameObject("VelraRa_ButtonStandIn");
             standIn.transform.SetParent(transform, false);
-            var textComponent = standIn.AddComponent<SpriteRenderer>();
-            textComponent.enabled = false;
+            var hiddenRenderer = standIn.AddComponent<SpriteRenderer>();
+            hiddenRenderer.enabled = false;
 
             var first = pool.Select(SymbolSprite).FirstOrDefault(s => s != null);
             // usable is never empty here because Setup rejected machines with no full display.
@@ -278,7 +278,7 @@ namespace VelraRa
                 views[i] = new ReelView(button.sprite, first);
                 // Vanilla writes now go to a hidden SpriteRenderer, and the ReelView keeps the
                 // real renderer.
-                button.sprite = textComponent;
+                button.sprite = hiddenRenderer;
                 button.available = true;
                 button.purchase = new ENV_VendingMachine.Purchase
                 {
@@ -615,8 +615,8 @@ namespace VelraRa
             // angle.
             if (cam == null) return PullAngle;
             var w2l = handleMount.worldToLocalMatrix;
-            var eye = (Vector3)w2l.MultiplyPoint3x4(cam.transform.position);
-            var ray = ((Vector3)w2l.MultiplyVector(cam.transform.forward)).normalized;
+            var eye = w2l.MultiplyPoint3x4(cam.transform.position);
+            var ray = w2l.MultiplyVector(cam.transform.forward).normalized;
             float best = 0f;
             float bestMiss = float.MaxValue;
             // The search runs in 1-degree steps over the whole travel. The miss is the squared
@@ -674,7 +674,7 @@ namespace VelraRa
         // Reels stop staggered, left to right. Each reel scrolls until its stop
         // time, then takes its result on the next symbol, latches it in and
         // bounces briefly before coming to rest.
-        private System.Collections.IEnumerator Spin(int win, ENV_VendingMachine.Purchase[] result)
+        private IEnumerator Spin(int win, ENV_VendingMachine.Purchase[] result)
         {
             spinning = true;
             int n = views.Length;
@@ -790,10 +790,10 @@ namespace VelraRa
                 // period, before paying out.
                 for (float f = 0f; f < 0.7f; f += Time.deltaTime)
                 {
-                    float phase2 = 1f + 0.22f * Mathf.Abs(Mathf.Sin(Mathf.PI * f / 0.35f));
+                    float pulse = 1f + 0.22f * Mathf.Abs(Mathf.Sin(Mathf.PI * f / 0.35f));
                     for (int i = 0; i < n; i++)
                     {
-                        views[i].Pulse = phase2;
+                        views[i].Pulse = pulse;
                         views[i].Apply();
                     }
                     yield return null;
