@@ -99,7 +99,7 @@ namespace VelraRa
             float waited = 0;
             // Polls once a second for up to 120 seconds of real time, so the wait keeps running
             // while the game is paused; after that the check runs anyway.
-            while (CL_AssetManager.baseDatabase == null && waited < 120 * 1f)
+            while (CL_AssetManager.baseDatabase == null && waited < 120f)
             {
                 waited += 1;
                 yield return new WaitForSecondsRealtime(1);
@@ -112,15 +112,15 @@ namespace VelraRa
                 Log.LogInfo("Big-win sound " + (ModAssets.BigWinClip() != null
                     ? "loaded (" + ModAssets.BigWinClip().length.ToString("0.0") + " s)." : "MISSING."));
                 var extra = ExtraPrizes.Get();
-                int shaped = 0;
+                int withIcon = 0;
                 foreach (var p in extra)
                 {
                     // Prize sprites whose names start with the mod's prefix are counted as having
                     // a slot icon.
                     if (p.purchaseSprite != null && p.purchaseSprite.name.StartsWith("VelraRa_"))
-                        shaped++;
+                        withIcon++;
                 }
-                Log.LogInfo("Extra prizes: " + extra.Count + " resolved, " + shaped + " with slot icons.");
+                Log.LogInfo("Extra prizes: " + extra.Count + " resolved, " + withIcon + " with slot icons.");
             }
             catch (Exception e)
             {
@@ -274,11 +274,11 @@ namespace VelraRa
             incoming.renderingLayerMask = source.renderingLayerMask;
 
             var size = source.sprite != null ? source.sprite : sizeReference;
-            float blank = size != null ? size.bounds.size.y : 1;
+            float height = size != null ? size.bounds.size.y : 1;
             // The roll radius is 0.6 of the picture height in local units, e.g. a sprite 2 units
             // tall on a renderer with y scale 0.5 rolls on a radius of 0.6. Without any sprite a
             // height of 1 is used.
-            radius = blank * Mathf.Abs(restScale.y) * 0.6f;
+            radius = height * Mathf.Abs(restScale.y) * 0.6f;
         }
 
         public void Show(Sprite sprite)
