@@ -40,7 +40,7 @@ internal class MachineFrame
     /// Widens the box along each measuring axis to take in one world point, and marks that
     /// something was measured.
     /// </summary>
-    private static void AddPoint(Vector3 world, ref AB a)
+    private static void AddPoint(Vector3 world, ref AxisBox a)
     {
         for (int i = 0; i < 3; i++)
         {
@@ -56,7 +56,7 @@ internal class MachineFrame
     /// Running box along the machine's local axes; any stays false until a point is added, so an
     /// empty box is never read.
     /// </summary>
-    private struct AB
+    private struct AxisBox
     {
         public Vector3[] axes;
         public Vector3 min;
@@ -74,7 +74,7 @@ internal class MachineFrame
             l2w.MultiplyVector(Vector3.forward).normalized,
         };
         // Min starts at the largest value and max at the smallest, so the first point sets both.
-        var a = new AB { axes = axes, min = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue), max = new Vector3(float.MinValue, float.MinValue, float.MinValue) };
+        var a = new AxisBox { axes = axes, min = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue), max = new Vector3(float.MinValue, float.MinValue, float.MinValue) };
 
         // Only this machine's own meshes, never anything in the hierarchy above it.
         void AddLocalBounds(Transform owner, Bounds local)
@@ -131,12 +131,12 @@ internal class MachineFrame
         // point.
         Vector3 centerW = axes[0] * center.x + axes[1] * center.y + axes[2] * center.z;
 
-        int fi = 0;
+        int upIndex = 0;
         // The axis with the largest vertical component is up, whatever local axis the model uses.
         for (int i = 1; i < 3; i++)
-            if (Mathf.Abs(axes[i].y) > Mathf.Abs(axes[fi].y)) fi = i;
+            if (Mathf.Abs(axes[i].y) > Mathf.Abs(axes[upIndex].y)) upIndex = i;
         // Signed so up always points to +y even for a model turned upside down.
-        Vector3 up = axes[fi] * Mathf.Sign(axes[fi].y);
+        Vector3 up = axes[upIndex] * Mathf.Sign(axes[upIndex].y);
 
         // The player buys from the front, so where the buttons are describes the front face
         // better than any colliders do.
@@ -153,25 +153,24 @@ internal class MachineFrame
         Vector3 towardsFront = btnCount > 0
             ? btnSum / btnCount - centerW
             : vm.spawnSpot != null ? vm.spawnSpot.position - centerW : Vector3.zero;
-        int h0 = (fi + 1) % 3, h1 = (fi + 2) % 3;
+        int h0 = (upIndex + 1) % 3, h1 = (upIndex + 2) % 3;
         // Offsets are divided by the half size along each axis, so the face the buttons sit
         // nearest wins, not merely the longer axis; the floor of 0.01 avoids dividing by zero on a
         // flat box.
         float score0 = Mathf.Abs(Vector3.Dot(towardsFront, axes[h0])) / Mathf.Max(size[h0] * 0.5f, 0.01f);
         float score1 = Mathf.Abs(Vector3.Dot(towardsFront, axes[h1])) / Mathf.Max(size[h1] * 0.5f, 0.01f);
-        int di = score0 >= score1 ? h0 : h1;
-        int other = di == h0 ? h1 : h0;
-        float sign = Mathf.Sign(Vector3.Dot(towardsFront, axes[di]));
+        int frontIndex = score0 >= score1 ? h0 : h1;
+        int other = frontIndex == h0 ? h1 : h0;
+        float sign = Mathf.Sign(Vector3.Dot(towardsFront, axes[frontIndex]));
         // With no buttons and no spawn spot the offset is zero, and the front falls back to the
         // positive axis.
         if (sign == 0) sign = 1;
-        Vector3 front = axes[di] * sign;
-        var f = new MachineFrame
+        Vector3 front = axes[frontIndex] * sign;
+        return new MachineFrame
         {
             center = centerW, up = up, front = front,
             right = Vector3.Cross(up, front).normalized,
-            width = size[other], height = size[fi], depth = size[di],
+            width = size[other], height = size[upIndex], depth = size[frontIndex],
         };
-        return f;
     }
 }
