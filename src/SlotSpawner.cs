@@ -115,8 +115,8 @@ internal static class SlotSpawner
         // The copy of an inactive template would start inactive; it is enabled before measuring.
         go.SetActive(true);
 
-        var gvm = go.GetComponent<ENV_VendingMachine>();
-        var f = MachineFrame.Compute(gvm);
+        var copyVm = go.GetComponent<ENV_VendingMachine>();
+        var f = MachineFrame.Compute(copyVm);
         if (f == null)
         {
             UnityEngine.Object.Destroy(go);
@@ -136,12 +136,12 @@ internal static class SlotSpawner
         go.transform.position = desired + rot * pivotOffset;
 
         // Measured again after the move, so the box's bottom is set exactly on the ground.
-        f = MachineFrame.Compute(gvm);
+        f = MachineFrame.Compute(copyVm);
         go.transform.position += Vector3.up * (ground - (f.center.y - f.height * 0.5f));
 
-        f = MachineFrame.Compute(gvm);
+        f = MachineFrame.Compute(copyVm);
         // The frame is measured once more after the height fix, so Setup gets the final position.
-        if (!sm.Setup(gvm, f, -f.right, source, true))
+        if (!sm.Setup(copyVm, f, -f.right, source, true))
         {
             UnityEngine.Object.Destroy(go);
             return "Slot machine setup failed - see the BepInEx log.";
@@ -307,8 +307,8 @@ internal static class SlotSpawner
         var list = new List<ENV_VendingMachine.Purchase>();
         var names = new HashSet<string>();
 
-        bool gamemodePositive = false;
-        try { gamemodePositive = CL_GameManager.GetCurrentGamemode().IsCompetitive(); }
+        bool competitiveMode = false;
+        try { competitiveMode = CL_GameManager.GetCurrentGamemode().IsCompetitive(); }
         catch { }
 
         foreach (var p in vm.purchaseList)
@@ -329,8 +329,8 @@ internal static class SlotSpawner
                         continue;
                     // Outside competitive modes only unlocked items are offered; in competitive
                     // modes only competitive purchases.
-                    if (!gamemodePositive && !p.itemObject.itemData.IsUnlocked()) continue;
-                    if (gamemodePositive && !p.competitive) continue;
+                    if (!competitiveMode && !p.itemObject.itemData.IsUnlocked()) continue;
+                    if (competitiveMode && !p.competitive) continue;
                 }
 
                 // The name is taken from the purchase, then the item, then the first model.
@@ -358,7 +358,7 @@ internal static class SlotSpawner
                 // A skipped extra still keeps its name in names only if it passed the item check;
                 // a throwing entry is logged and skipped.
                 if (seenItems.Contains(p.itemObject) || !names.Add(p.name)) continue;
-                if (!gamemodePositive && !p.itemObject.itemData.IsUnlocked()) continue;
+                if (!competitiveMode && !p.itemObject.itemData.IsUnlocked()) continue;
                 list.Add(p);
             }
             catch (Exception e)
